@@ -149,9 +149,7 @@ namespace ItemsControlTest {
 
 
         public void ReRunConstructor() {
-            // Assigns the backing field directly, so no GD_dirs change notification is raised
-            // here.
-            _GD_dirs = new System.Collections.ObjectModel.ObservableCollection<string>();
+            GD_dirs = new System.Collections.ObjectModel.ObservableCollection<string>();
             helper = new Helper();
             string iniFilePath = @"C:\Windows\win.ini";
             helper.IniParser(iniFilePath);
@@ -255,6 +253,7 @@ namespace ItemsControlTest {
                 }
             }
 
+            ShowSpiner = System.Windows.Visibility.Collapsed;
             sslStatus = "Not installed";
         }
 
@@ -302,8 +301,8 @@ namespace ItemsControlTest {
 
         private void changePermisionThread() {
             bool result = false;
-            // result holds the outcome of the last existing folder only. If folder A fails and
-            // then folder B succeeds, the success message is shown.
+            // Success is reported only when every existing folder got the rule.
+            bool failed = false;
             foreach (var dir in GD_dirs) {
                 if (helper.FileOrDirectoryExists(dir)) {
                     try {
@@ -326,11 +325,11 @@ namespace ItemsControlTest {
                     catch (System.Exception stre) {
                         System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(new Action(() => { ShowSpiner = System.Windows.Visibility.Collapsed; }));
                         MessageBox.Show(stre.ToString());
-                        result = false;
+                        failed = true;
                     }
                 }
             }
-            string msgBoxMsg = result ? "Adding \"Modify\" and \"Write\" access rules was successful" : "Problem occurred while changing security right";
+            string msgBoxMsg = result && !failed ? "Adding \"Modify\" and \"Write\" access rules was successful" : "Problem occurred while changing security right";
             MessageBox.Show(msgBoxMsg);
             System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(new Action(() => { ShowSpiner = System.Windows.Visibility.Collapsed; }));
         }

@@ -256,6 +256,7 @@ namespace ItemsControlTest
             if (xdoc == null)
             {
                 Application.Current.MainWindow.Close();
+                return;
             }
 
             this.CheckBoxPropertie = new ObservableCollection<CheckBoxPropertyClass>();

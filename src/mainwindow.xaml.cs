@@ -179,12 +179,17 @@ namespace ItemsControlTest
         public MainWindow()
         {
             InitializeComponent();
+            // The ViewModel, created by InitializeComponent, has closed the window when the config
+            // could not be read; nothing more is started then.
+            if (ViewModel.SSLVersion == null)
+                return;
             // DataContext is set before the bound properties get their first values, so the
             // bindings receive their change notifications.
             DataContext = this;
             allWebPages = new System.Collections.ObjectModel.ObservableCollection<WebPagesTabClass>();
             ClientID = FindDesktopClientID();
             permisionClassObject = new ChangePermisionsClass();
+            toolsTab.DataContext = permisionClassObject;
             // Needs InitializeComponent first because it fills the content grid.
             Initialize_GD_Switcher();
             checkClientIDThread = new Thread(checkClientID);

@@ -1,0 +1,8 @@
+namespace ItemsControlTest
+{
+    using System.Windows;
+
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,2 @@
+@rem Stand-in installer served by the stub server: it only reports that it ran.
+@echo Second installer ran.
