@@ -142,10 +142,12 @@ namespace ItemsControlTest
 
             this.InstallCommand = new DownloadCommand
             {
-                CanExecuteDelegate = x => this.installGDEnabled,
+                CanExecuteDelegate = x => true,
                 ExecuteDelegate = x => this.ProcessInstall(this.sslChecked ? new[] { "appGD", "appSSL" } : new[] { "appGD" }, false)
             };
 
+            // UpdateSSLButton's IsEnabled is set by MainWindow.checkClientID, so the command itself
+            // keeps it off while an install runs.
             this.UpdateSSLCommand = new DownloadCommand
             {
                 CanExecuteDelegate = x => this.installGDEnabled,
