@@ -37,10 +37,11 @@ namespace ItemsControlTest
                 }
                 else if (line.Contains("="))
                 {
-                    string key = line.Substring(0, line.IndexOf('=')).Trim();
+                    int equals = line.IndexOf('=');
+                    string key = line.Substring(0, equals).Trim();
                     if (!section.ContainsKey(key))
                     {
-                        section.Add(key, line.Substring(line.IndexOf('=') + 1).Trim());
+                        section.Add(key, line.Substring(equals + 1).Trim());
                     }
                 }
             }

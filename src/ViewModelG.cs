@@ -184,7 +184,9 @@ namespace ItemsControlTest
                 this.ProgressPercentage = 0;
                 foreach (string url in urls)
                 {
-                    this.Text = "Begin downloading file: " + Path.GetFileName(url) + ".\n";
+                    string fileName = Path.GetFileName(url);
+                    string localPath = Path.Combine(ViewModel.INSTALLER_PATH, fileName);
+                    this.Text = "Begin downloading file: " + fileName + ".\n";
                     WebClient client = new WebClient();
                     client.DownloadProgressChanged += (sender, e) =>
                     {
@@ -193,9 +195,8 @@ namespace ItemsControlTest
                             this.ProgressPercentage = (int)((bytesDone + e.BytesReceived) * 100 / sizeAllFiles);
                         }
                     };
-                    string fileName = Path.GetFileName(url);
-                    client.DownloadFileTaskAsync(new Uri(url), Path.Combine(ViewModel.INSTALLER_PATH, fileName)).Wait();
-                    bytesDone += new FileInfo(Path.Combine(ViewModel.INSTALLER_PATH, fileName)).Length;
+                    client.DownloadFileTaskAsync(new Uri(url), localPath).Wait();
+                    bytesDone += new FileInfo(localPath).Length;
                     this.Text = "Downloading the file \"" + fileName + "\" was completed\n";
                 }
 
