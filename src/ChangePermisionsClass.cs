@@ -207,6 +207,7 @@ namespace ItemsControlTest {
             sslStatus = "Stopping";
             process.Start();
             process.WaitForExit();
+            process.Dispose();
         }
 
         private void RestartSSLService() {
@@ -303,7 +304,8 @@ namespace ItemsControlTest {
             bool result = false;
             // Success is reported only when every existing folder got the rule.
             bool failed = false;
-            foreach (var dir in GD_dirs) {
+            // A copy, so adding, deleting or refreshing rows meanwhile does not break the loop.
+            foreach (var dir in GD_dirs.ToList()) {
                 if (helper.FileOrDirectoryExists(dir)) {
                     try {
                         // The inherit flags with PropagationFlags.None apply the rule to the

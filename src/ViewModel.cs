@@ -111,6 +111,8 @@ namespace ItemsControlTest
 
         private bool canInstall = true;
 
+        private readonly object installLock = new object();
+
         public ICommand DownloadCommand { get; private set; }
 
         public ICommand CheckAllCommand { get; private set; }
@@ -305,8 +307,10 @@ namespace ItemsControlTest
 
             try
             {
-                WebClient client = new WebClient();
-                client.DownloadFile(new Uri(url), localPath);
+                using (WebClient client = new WebClient())
+                {
+                    client.DownloadFile(new Uri(url), localPath);
+                }
 
                 return File.Exists(localPath) ? XDocument.Load(Path.GetFullPath(localPath)) : null;
             }
@@ -388,6 +392,10 @@ namespace ItemsControlTest
 
             foreach (List<string> listUrls in this.allUrls)
             {
+                // The app's main file is handed on once the last of its files has arrived, or a failed
+                // download in its place.
+                int pending = listUrls.Count(u => !u.Equals(string.Empty));
+                AsyncCompletedEventArgs appResult = new AsyncCompletedEventArgs(null, false, Path.GetFileName(listUrls.Last()));
                 foreach (string url in listUrls)
                 {
                     if (!url.Equals(string.Empty))
@@ -398,10 +406,19 @@ namespace ItemsControlTest
 
                         client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(this.ClientDownloadProgressChanged);
 
-                        if (listUrls.Last() == url)
+                        client.DownloadFileCompleted += (s, done) =>
                         {
-                            client.DownloadFileCompleted += new AsyncCompletedEventHandler(this.ClientDownloadFileCompleted);
-                        }
+                            client.Dispose();
+                            if (done.Error != null || done.Cancelled)
+                            {
+                                appResult = done;
+                            }
+
+                            if (Interlocked.Decrement(ref pending) == 0)
+                            {
+                                this.ClientDownloadFileCompleted(s, appResult);
+                            }
+                        };
 
                         string temp = Path.GetFileName(url);
                         client.DownloadFileAsync(new Uri(url), System.IO.Path.Combine(INSTALLER_PATH, temp), temp);
@@ -444,6 +461,19 @@ namespace ItemsControlTest
         {
             string fileName = e.UserState.ToString();
 
+            if (e.Error != null || e.Cancelled)
+            {
+                this.Text = "Downloading the file \"" + fileName + "\" failed\n";
+                string url;
+                this.mainURLs.TryDequeue(out url);
+                if (this.mainURLs.Count == 0)
+                {
+                    this.installAppEnabled = true;
+                }
+
+                return;
+            }
+
             this.Text = "Downloading the file \"" + fileName + "\" was completed\n";
             this.Install(fileName);
         }
@@ -455,29 +485,34 @@ namespace ItemsControlTest
                 Directory.CreateDirectory(INSTALLER_PATH);
             }
 
-            while (!this.canInstall)
+            lock (this.installLock)
             {
-                Thread.Sleep(300);
-            }
+                while (!this.canInstall)
+                {
+                    Thread.Sleep(300);
+                }
 
-            this.canInstall = false;
+                this.canInstall = false;
+            }
 
             ProcessStartInfo pscInst = new ProcessStartInfo { FileName = System.IO.Path.Combine(INSTALLER_PATH, installerFileName) };
 
             Process processInstaller;
+            bool installed = false;
             try
             {
                 processInstaller = new Process { StartInfo = pscInst };
 
                 processInstaller.Start();
                 processInstaller.WaitForExit();
+                installed = processInstaller.ExitCode == 0;
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Cannot create or start installer process.\n" + ex.ToString());
             }
 
-            this.Text = "\"" + Path.GetFileNameWithoutExtension(installerFileName) + "\" has been successfully installed.\n";
+            this.Text = "\"" + Path.GetFileNameWithoutExtension(installerFileName) + (installed ? "\" has been successfully installed.\n" : "\" could not be installed.\n");
 
             this.canInstall = true;
 

@@ -187,15 +187,18 @@ namespace ItemsControlTest
                     string fileName = Path.GetFileName(url);
                     string localPath = Path.Combine(ViewModel.INSTALLER_PATH, fileName);
                     this.Text = "Begin downloading file: " + fileName + ".\n";
-                    WebClient client = new WebClient();
-                    client.DownloadProgressChanged += (sender, e) =>
+                    using (WebClient client = new WebClient())
                     {
-                        if (sizeAllFiles > 0)
+                        client.DownloadProgressChanged += (sender, e) =>
                         {
-                            this.ProgressPercentage = (int)((bytesDone + e.BytesReceived) * 100 / sizeAllFiles);
-                        }
-                    };
-                    client.DownloadFileTaskAsync(new Uri(url), localPath).Wait();
+                            if (sizeAllFiles > 0)
+                            {
+                                this.ProgressPercentage = (int)((bytesDone + e.BytesReceived) * 100 / sizeAllFiles);
+                            }
+                        };
+                        client.DownloadFileTaskAsync(new Uri(url), localPath).Wait();
+                    }
+
                     bytesDone += new FileInfo(localPath).Length;
                     this.Text = "Downloading the file \"" + fileName + "\" was completed\n";
                 }
@@ -204,7 +207,7 @@ namespace ItemsControlTest
                 {
                     Process processInstaller = Process.Start(new ProcessStartInfo { FileName = Path.Combine(ViewModel.INSTALLER_PATH, Path.GetFileName(url)) });
                     processInstaller.WaitForExit();
-                    this.Text = "\"" + Path.GetFileNameWithoutExtension(url) + "\" has been successfully installed.\n";
+                    this.Text = "\"" + Path.GetFileNameWithoutExtension(url) + (processInstaller.ExitCode == 0 ? "\" has been successfully installed.\n" : "\" could not be installed.\n");
                 }
 
                 if (isSSLUpdate)

@@ -193,6 +193,8 @@ namespace ItemsControlTest
             // Needs InitializeComponent first because it fills the content grid.
             Initialize_GD_Switcher();
             checkClientIDThread = new Thread(checkClientID);
+            // A background thread, so it does not keep the process alive once the window is closed.
+            checkClientIDThread.IsBackground = true;
             checkClientIDThread.Start();
             // Initial cap, in effect until a tab selection changes it.
             MaxHeightTab = 400;
@@ -233,9 +235,9 @@ namespace ItemsControlTest
 
         #region Function - get Client ID
         /// <summary>
-        /// Runs on its own thread started by the constructor and polls every 600 ms until the
-        /// thread is aborted. Controls are only touched through Dispatcher.Invoke because this code
-        /// is off the UI thread.
+        /// Runs on its own background thread started by the constructor and polls every 600 ms
+        /// until the thread is aborted or the process ends. Controls are only touched through
+        /// Dispatcher.Invoke because this code is off the UI thread.
         /// </summary>
         public void checkClientID()
         {
@@ -256,7 +258,7 @@ namespace ItemsControlTest
                 // For a 32-bit process on 64-bit Windows this resolves to the x86 Program Files
                 // folder.
                 string programFile_x86_Path = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                int latestVerCheck = Convert.ToInt32(ViewModel.SSLVersion.Replace(".", ""));
+                Version latestVerCheck = new Version(ViewModel.SSLVersion);
                 
                 if (ChangePermisionsClass.isSSLExists)
                 {
@@ -266,7 +268,7 @@ namespace ItemsControlTest
                         // assembly into this process. If that read fails, the update button is
                         // enabled.
                         CurrentVerSSL = string.Format("{0}", AssemblyName.GetAssemblyName(Path.Combine(programFile_x86_Path, "Galileo\\SSL\\GalileoSSLClientLibrary.dll")).Version);
-                        if(latestVerCheck > Convert.ToInt32(CurrentVerSSL.Replace(".","")))
+                        if(latestVerCheck > new Version(CurrentVerSSL))
                         {
                             Dispatcher.Invoke(new Action(() => { UpdateSSLButton.IsEnabled = true; }));
                         }
@@ -356,7 +358,9 @@ namespace ItemsControlTest
         private void GetAllUsersPaths()
         {
             // Searches every subfolder of the data directory; each match is one user's settings
-            // file and becomes one row.
+            // file and becomes one row. Without the data directory there are no rows.
+            if (!Directory.Exists(pathToGDSettings))
+                return;
             String[] focalPointConfigFind = Directory.GetFiles(pathToGDSettings, "focalpoint.config.xml", SearchOption.AllDirectories);
             foreach (string s in focalPointConfigFind)
             {
@@ -511,22 +515,23 @@ namespace ItemsControlTest
         private void saveButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             bool ok = false;
+            bool allSaved = true;
             try
             {
                 // Only the first radio of each row is read; an unchecked one means its partner is
-                // checked, so it maps to "false".
+                // checked, so it maps to "false". A file that cannot be read is passed over.
                 foreach (RadioButton rb in userRarioBTrue)
                 {
                     if ((bool)rb.IsChecked)
                     {
-                        ChangeSettings(rb.Tag.ToString(), "focalpoint");
+                        allSaved &= ChangeSettings(rb.Tag.ToString(), "focalpoint");
                     }
                     else
                     {
-                        ChangeSettings(rb.Tag.ToString(), "viewpoint");
+                        allSaved &= ChangeSettings(rb.Tag.ToString(), "viewpoint");
                     }
                 }
-                ok = true;
+                ok = allSaved;
             }
             catch (Exception ex)
             {
@@ -550,10 +555,10 @@ namespace ItemsControlTest
                 StatusLabel = "There is a problem with read config file :-P";
             }
             // The partitions element's visible attribute decides the mode: true selects the first
-            // radio, false the second.
-            return Convert.ToBoolean(xdoc.Root.Element("partitions").Attribute("visible").Value);
+            // radio, false (or an unreadable file) the second.
+            return xdoc != null && Convert.ToBoolean(xdoc.Root.Element("partitions").Attribute("visible").Value);
         }
-        private void ChangeSettings(string path, string mode)
+        private bool ChangeSettings(string path, string mode)
         {
             XDocument xdoc = null;
             try
@@ -575,11 +580,12 @@ namespace ItemsControlTest
             {
                 modVar = "false";
             }
-            xdoc.Root.Element("partitions").SetAttributeValue("visible", modVar);
             if (xdoc != null)
             {
+                xdoc.Root.Element("partitions").SetAttributeValue("visible", modVar);
                 xdoc.Save(path);
             }
+            return xdoc != null;
         }
 
         private void restart_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -602,6 +608,7 @@ namespace ItemsControlTest
             startInfo.Arguments = "/C " + command;
             process.StartInfo = startInfo;
             process.Start();
+            process.Dispose();
         }
 
         private void open_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -628,8 +635,7 @@ namespace ItemsControlTest
 
         private void Close_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            // The polling thread is a foreground thread that never leaves its loop, so it must be
-            // aborted here or the process would keep running after Shutdown.
+            // The polling thread never leaves its loop, so it is stopped here before Shutdown.
             checkClientIDThread.Abort();
             System.Windows.Application.Current.Shutdown();
         }
@@ -687,6 +693,7 @@ namespace ItemsControlTest
                         Microsoft.Win32.RegistryKey LM = Microsoft.Win32.Registry.LocalMachine;
                         Microsoft.Win32.RegistryKey fpServerKey = LM.OpenSubKey("SOFTWARE\\Galileo International\\Focalpoint Document Production Server\\CurrentVersion");
                         string value = fpServerKey.GetValue("ClientID", "") as string;
+                        fpServerKey.Close();
                         clientID = value;
                     }
 
