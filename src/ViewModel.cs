@@ -464,13 +464,7 @@ namespace ItemsControlTest
             if (e.Error != null || e.Cancelled)
             {
                 this.Text = "Downloading the file \"" + fileName + "\" failed\n";
-                string url;
-                this.mainURLs.TryDequeue(out url);
-                if (this.mainURLs.Count == 0)
-                {
-                    this.installAppEnabled = true;
-                }
-
+                this.AppFinished();
                 return;
             }
 
@@ -516,6 +510,14 @@ namespace ItemsControlTest
 
             this.canInstall = true;
 
+            this.AppFinished();
+        }
+
+        /// <summary>
+        /// Counts one checked app as done; Install is enabled again after the last one.
+        /// </summary>
+        private void AppFinished()
+        {
             string url;
             this.mainURLs.TryDequeue(out url);
 
