@@ -248,10 +248,10 @@ namespace ItemsControlTest
                 
                 ViewModel.INSTALLER_LOCAL_PATH = System.IO.Path.Combine(INSTALLER_PATH, Path.GetFileName(CONFIG_PATH_URL));
 
-                isGDInstalled = (Directory.Exists(fpPath)) ? true : false;
+                isGDInstalled = Directory.Exists(fpPath);
             }
 
-            isSelectetFirstTab = (isGDInstalled) ? true : false;
+            isSelectetFirstTab = isGDInstalled;
 
             xdoc = GetSettingFile(CONFIG_PATH_URL, INSTALLER_LOCAL_PATH);
 
@@ -374,7 +374,7 @@ namespace ItemsControlTest
             IEnumerable<CheckBoxPropertyClass> checkedApp = this.CheckBoxPropertie.Where(cb => cb.IsChecked);
             foreach (CheckBoxPropertyClass app in checkedApp)
             {
-                this.mainURLs.Enqueue(Path.GetFileName(app.MainUrl.ToString()));
+                this.mainURLs.Enqueue(Path.GetFileName(app.MainUrl));
                 List<string> tempUrlList = new List<string>();
                 app.AdditionalUrls.ForEach((a) => tempUrlList.Add(a));
                 tempUrlList.Add(app.MainUrl);
@@ -420,8 +420,8 @@ namespace ItemsControlTest
                             }
                         };
 
-                        string temp = Path.GetFileName(url);
-                        client.DownloadFileAsync(new Uri(url), System.IO.Path.Combine(INSTALLER_PATH, temp), temp);
+                        string fileName = Path.GetFileName(url);
+                        client.DownloadFileAsync(new Uri(url), System.IO.Path.Combine(INSTALLER_PATH, fileName), fileName);
                     }
                 }
             }
@@ -446,9 +446,9 @@ namespace ItemsControlTest
         {
             try
             {
-                long bytesIn = long.Parse(e.BytesReceived.ToString());
+                long bytesIn = e.BytesReceived;
 
-                this.allFilesBytesReceive.AddOrUpdate(e.UserState.ToString(), bytesIn, (k, v) => v = bytesIn);
+                this.allFilesBytesReceive.AddOrUpdate(e.UserState.ToString(), bytesIn, (k, v) => bytesIn);
 
                 this.ProgressPercentage = (int)(this.allFilesBytesReceive.ToList().Select(dict => dict.Value).Sum() * 100 / this.sizeAllFiles);
             }
