@@ -166,8 +166,8 @@ namespace ItemsControlTest
         /// by DrawControls.
         /// </summary>
         Label[] userNameLabel;
-        RadioButton[] userRarioBTrue;
-        RadioButton[] userRarioBFalse;
+        RadioButton[] userRadioBTrue;
+        RadioButton[] userRadioBFalse;
         int count;
         ChangePermisionsClass permisionClassObject;
         #endregion
@@ -218,10 +218,10 @@ namespace ItemsControlTest
                 List<WebPagesTabClass> listWebPages = ViewModel.xdoc.Descendants("WebPagesTab").Elements("page") 
                                                    .Select(page => new WebPagesTabClass
                                                    {
-                                                       webPageLink = (page.Value),
-                                                       tabName = (page.Attribute("name").Value),
-                                                       maxHeight = (page.Attribute("maxHight").Value),
-                                                       maxWidth = (page.Attribute("maxWidth").Value),
+                                                       webPageLink = page.Value,
+                                                       tabName = page.Attribute("name").Value,
+                                                       maxHeight = page.Attribute("maxHight").Value,
+                                                       maxWidth = page.Attribute("maxWidth").Value,
                                                        showOrNot = Convert.ToBoolean(page.Attribute("showOrNot").Value)
                                                    }).ToList();
                 listWebPages.ForEach(page => { allWebPages.Add(page); });
@@ -441,42 +441,41 @@ namespace ItemsControlTest
 
 
                 userNameLabel = new Label[count];
-                userRarioBFalse = new RadioButton[count];
-                userRarioBTrue = new RadioButton[count];
+                userRadioBFalse = new RadioButton[count];
+                userRadioBTrue = new RadioButton[count];
 
                 int k = 0;
-                int sett = 1;
                 while (k < count)
                 {
-                    userRarioBTrue[k] = new RadioButton();
-                    userRarioBTrue[k].FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
+                    userRadioBTrue[k] = new RadioButton();
+                    userRadioBTrue[k].FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
                     // Tag carries the settings file path that Save writes back to.
-                    userRarioBTrue[k].Tag = allPaths[k];
+                    userRadioBTrue[k].Tag = allPaths[k];
                     // A group name per row makes each row's two radios exclusive of each other
                     // while leaving the rows independent.
-                    userRarioBTrue[k].GroupName = ("grupa" + k);
-                    userRarioBTrue[k].Content = "Focalpoint   ";
-                    userRarioBTrue[k].VerticalAlignment = VerticalAlignment.Center;
+                    userRadioBTrue[k].GroupName = "grupa" + k;
+                    userRadioBTrue[k].Content = "Focalpoint   ";
+                    userRadioBTrue[k].VerticalAlignment = VerticalAlignment.Center;
                     if (ReadXmlConfig(allPaths[k]))
-                    { userRarioBTrue[k].IsChecked = true; }
+                    { userRadioBTrue[k].IsChecked = true; }
 
-                    userRarioBFalse[k] = new RadioButton();
-                    userRarioBFalse[k].FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
-                    userRarioBFalse[k].GroupName = ("grupa" + k);
-                    userRarioBFalse[k].Content = "Viewpoint   ";
-                    userRarioBFalse[k].VerticalAlignment = VerticalAlignment.Center;
+                    userRadioBFalse[k] = new RadioButton();
+                    userRadioBFalse[k].FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
+                    userRadioBFalse[k].GroupName = "grupa" + k;
+                    userRadioBFalse[k].Content = "Viewpoint   ";
+                    userRadioBFalse[k].VerticalAlignment = VerticalAlignment.Center;
                     if (!ReadXmlConfig(allPaths[k]))
-                    { userRarioBFalse[k].IsChecked = true; }
-                    userRarioBFalse[k].Tag = allPaths[k];
+                    { userRadioBFalse[k].IsChecked = true; }
+                    userRadioBFalse[k].Tag = allPaths[k];
 
-                    Grid.SetRow(userRarioBTrue[k], k);
-                    Grid.SetRow(userRarioBFalse[k], k);
-                    Grid.SetColumn(userRarioBFalse[k], 2);
+                    Grid.SetRow(userRadioBTrue[k], k);
+                    Grid.SetRow(userRadioBFalse[k], k);
+                    Grid.SetColumn(userRadioBFalse[k], 2);
                     // Layout per row k: label in column 0, the "true" radio in column 1, the
                     // "false" radio in column 2.
-                    Grid.SetColumn(userRarioBTrue[k], 1);
-                    content.Children.Add(userRarioBTrue[k]);
-                    content.Children.Add(userRarioBFalse[k]);
+                    Grid.SetColumn(userRadioBTrue[k], 1);
+                    content.Children.Add(userRadioBTrue[k]);
+                    content.Children.Add(userRadioBFalse[k]);
 
 
                     userNameLabel[k] = new Label();
@@ -497,7 +496,6 @@ namespace ItemsControlTest
                     Grid.SetColumn(userNameLabel[k], 0);
                     content.Children.Add(userNameLabel[k]);
                     k++;
-                    sett++;
                 }
             }
             catch (Exception)
@@ -510,7 +508,7 @@ namespace ItemsControlTest
         {
             string dirPath = Path.GetDirectoryName(path);
             // Returns the last folder name, e.g. "C:\data\ABC\file.xml" gives "ABC".
-            return (dirPath.Substring((dirPath.LastIndexOf("\\") + 1)));
+            return dirPath.Substring(dirPath.LastIndexOf("\\") + 1);
         }
         private void saveButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
@@ -520,7 +518,7 @@ namespace ItemsControlTest
             {
                 // Only the first radio of each row is read; an unchecked one means its partner is
                 // checked, so it maps to "false". A file that cannot be read is passed over.
-                foreach (RadioButton rb in userRarioBTrue)
+                foreach (RadioButton rb in userRadioBTrue)
                 {
                     if ((bool)rb.IsChecked)
                     {
@@ -692,9 +690,8 @@ namespace ItemsControlTest
                     {
                         Microsoft.Win32.RegistryKey LM = Microsoft.Win32.Registry.LocalMachine;
                         Microsoft.Win32.RegistryKey fpServerKey = LM.OpenSubKey("SOFTWARE\\Galileo International\\Focalpoint Document Production Server\\CurrentVersion");
-                        string value = fpServerKey.GetValue("ClientID", "") as string;
+                        clientID = fpServerKey.GetValue("ClientID", "") as string;
                         fpServerKey.Close();
-                        clientID = value;
                     }
 
                     break;
