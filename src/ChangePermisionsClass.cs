@@ -213,11 +213,11 @@ namespace ItemsControlTest {
         private void RestartSSLService() {
             ShowSpiner = System.Windows.Visibility.Visible;
             // Runs on its own thread because runCommand waits for cmd to exit.
-            System.Threading.Thread newthread = new System.Threading.Thread(rstartCommandThread);
+            System.Threading.Thread newthread = new System.Threading.Thread(restartCommandThread);
             newthread.Start();
         }
 
-        private void rstartCommandThread() {
+        private void restartCommandThread() {
             bool sslExists = File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                         @"Galileo\\SSL\GalileoSSLClientLibrary.dll"));
 
@@ -324,9 +324,9 @@ namespace ItemsControlTest {
                         dInfo.SetAccessControl(dSecurity);
                         result = true;
                     }
-                    catch (System.Exception stre) {
+                    catch (System.Exception ex) {
                         System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(new Action(() => { ShowSpiner = System.Windows.Visibility.Collapsed; }));
-                        MessageBox.Show(stre.ToString());
+                        MessageBox.Show(ex.ToString());
                         failed = true;
                     }
                 }
